@@ -47,7 +47,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
-        public override string name { get => gameObject.name; set => gameObject.name = value; }
+        public override string name => gameObject.name;
     }
 
     public class Transform : Component
