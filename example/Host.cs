@@ -25,14 +25,13 @@ public static class Host
     }
 
     /// <summary>As the loader: finds the plug-in by its attribute, adds it to a GameObject and calls its Start.</summary>
-    public static BaseUnityPlugin LoadPlugin()
+    public static void LoadPlugin()
     {
         var pluginType = Assembly.Load("KanagawaCaptain").GetTypes().First(type => type.GetCustomAttribute<BepInPlugin>() != null);
         var attribute = pluginType.GetCustomAttribute<BepInPlugin>();
         Console.WriteLine($"Loading [{attribute.Name} {attribute.Version}]");
         var plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
         pluginType.GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, BindingFlags.DoNotWrapExceptions, null, null, null);
-        return plugin;
     }
 
     /// <summary>As the game: builds the captain with a renderer for each part, sets the body catalog and loads the English strings.</summary>

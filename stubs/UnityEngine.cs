@@ -10,9 +10,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        private string objectName;
-
-        public virtual string name { get => objectName; set => objectName = value; }
+        public virtual string name { get; set; }
     }
 
     public class GameObject : Object
