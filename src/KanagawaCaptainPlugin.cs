@@ -149,49 +149,49 @@ namespace KanagawaCaptain
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/Captain/matCaptain.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "Captain"),
+                            renderer = renderers.First(r => r.name == "Captain"),
                         },
                         new() // CaptainChestArmor
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/CaptainChestArmor/matCaptainChestArmor.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "CaptainChestArmor"),
+                            renderer = renderers.First(r => r.name == "CaptainChestArmor"),
                         },
                         new() // CaptainCoat
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/CaptainCoat/matCaptainCoat.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "CaptainCoat"),
+                            renderer = renderers.First(r => r.name == "CaptainCoat"),
                         },
                         new() // CaptainGunArm
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/CaptainGunArm/matCaptainGunArm.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "CaptainGunArm"),
+                            renderer = renderers.First(r => r.name == "CaptainGunArm"),
                         },
                         new() // CaptainHat
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/CaptainHat/matCaptainHat.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "CaptainHat"),
+                            renderer = renderers.First(r => r.name == "CaptainHat"),
                         },
                         new() // CaptainHead
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/CaptainHead/matCaptainHead.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "CaptainHead"),
+                            renderer = renderers.First(r => r.name == "CaptainHead"),
                         },
                         new() // CaptainUndercoat
                         {
                             defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/PrestigiousSkinpack/skinCaptainDefault/CaptainUndercoat/matCaptainUndercoat.mat"),
                             defaultShadowCastingMode = ShadowCastingMode.On,
                             ignoreOverlays = false,
-                            renderer = renderers.First(r => ((UnityEngine.Object)r).name == "CaptainUndercoat"),
+                            renderer = renderers.First(r => r.name == "CaptainUndercoat"),
                         },
                     };
                 });
